@@ -64,4 +64,103 @@ namespace Lannovik.MediaHost {
         [PreserveSig] int SetStreamSink(uint streamIndex, [MarshalAs(UnmanagedType.IUnknown)] object mediaSink);
         [PreserveSig] int GetMetadata(out IntPtr metadataStore);
     }
+
+    [ComImport]
+    [Guid("A714590A-58AF-430a-85BF-44F5EC838D85")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFPMediaPlayer {
+        [PreserveSig] int Play();
+        [PreserveSig] int Pause();
+        [PreserveSig] int Stop();
+        [PreserveSig] int FrameStep();
+        [PreserveSig] int SetPosition(ref Guid positionType, ref PropVariant position);
+        [PreserveSig] int GetPosition(ref Guid positionType, out PropVariant position);
+        [PreserveSig] int GetDuration(ref Guid positionType, out PropVariant duration);
+        [PreserveSig] int SetRate(float rate);
+        [PreserveSig] int GetRate(out float rate);
+        [PreserveSig] int GetSupportedRates([MarshalAs(UnmanagedType.Bool)] bool forwardDirection, out float slowestRate, out float fastestRate);
+        [PreserveSig] int GetState(out int state);
+        [PreserveSig] int CreateMediaItemFromURL([MarshalAs(UnmanagedType.LPWStr)] string url, [MarshalAs(UnmanagedType.Bool)] bool sync, UIntPtr userData, IntPtr mediaItem);
+        [PreserveSig] int CreateMediaItemFromObject([MarshalAs(UnmanagedType.IUnknown)] object value, [MarshalAs(UnmanagedType.Bool)] bool sync, UIntPtr userData, IntPtr mediaItem);
+        [PreserveSig] int SetMediaItem(IMFPMediaItem mediaItem);
+        [PreserveSig] int ClearMediaItem();
+        [PreserveSig] int GetMediaItem(out IMFPMediaItem mediaItem);
+        [PreserveSig] int GetVolume(out float volume);
+        [PreserveSig] int SetVolume(float volume);
+        [PreserveSig] int GetBalance(out float balance);
+        [PreserveSig] int SetBalance(float balance);
+        [PreserveSig] int GetMute([MarshalAs(UnmanagedType.Bool)] out bool muted);
+        [PreserveSig] int SetMute([MarshalAs(UnmanagedType.Bool)] bool muted);
+        [PreserveSig] int GetNativeVideoSize(out NativeSize videoSize, out NativeSize aspectRatio);
+        [PreserveSig] int GetIdealVideoSize(out NativeSize minimum, out NativeSize maximum);
+        [PreserveSig] int SetVideoSourceRect(IntPtr sourceRect);
+        [PreserveSig] int GetVideoSourceRect(IntPtr sourceRect);
+        [PreserveSig] int SetAspectRatioMode(uint mode);
+        [PreserveSig] int GetAspectRatioMode(out uint mode);
+        [PreserveSig] int GetVideoWindow(out IntPtr window);
+        [PreserveSig] int UpdateVideo();
+        [PreserveSig] int SetBorderColor(uint color);
+        [PreserveSig] int GetBorderColor(out uint color);
+        [PreserveSig] int InsertEffect([MarshalAs(UnmanagedType.IUnknown)] object effect, [MarshalAs(UnmanagedType.Bool)] bool optional);
+        [PreserveSig] int RemoveEffect([MarshalAs(UnmanagedType.IUnknown)] object effect);
+        [PreserveSig] int RemoveAllEffects();
+        [PreserveSig] int Shutdown();
+    }
+
+    [ComImport]
+    [Guid("766C8FFB-5FDB-4fea-A28D-B912996F51BD")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFPMediaPlayerCallback {
+        [PreserveSig] void OnMediaPlayerEvent(IntPtr eventHeader);
+    }
+
+    internal sealed class PlayerCallback : IMFPMediaPlayerCallback {
+        private readonly MediaHostApplication _application;
+        private readonly long _generation;
+
+        internal PlayerCallback(MediaHostApplication application, long generation) {
+            _application = application;
+            _generation = generation;
+        }
+
+        public void OnMediaPlayerEvent(IntPtr eventHeader) {
+            _application.ReceiveMediaEvent(eventHeader, _generation);
+        }
+    }
+
+    internal enum MediaPlayerEventType {
+        PlaybackStarted = 0,
+        Pause = 1,
+        Stop = 2,
+        PositionSet = 3,
+        RateSet = 4,
+        MediaItemCreated = 5,
+        MediaItemSet = 6,
+        FrameStep = 7,
+        MediaItemCleared = 8,
+        Error = 10,
+        PlaybackEnded = 11
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MediaPlayerEventHeader {
+        internal MediaPlayerEventType EventType;
+        internal int Result;
+        internal IntPtr MediaPlayer;
+        internal int State;
+        internal IntPtr PropertyStore;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MediaItemCreatedEvent {
+        internal MediaPlayerEventHeader Header;
+        internal IntPtr MediaItem;
+        internal UIntPtr UserData;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MediaItemSetEvent {
+        internal MediaPlayerEventHeader Header;
+        internal IntPtr MediaItem;
+    }
 }
