@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -50,8 +51,7 @@ namespace Lannovik.MediaHost.Tests
         internal List<Dictionary<string, object>> Until(string type)
         {
             List<Dictionary<string, object>> seen = new List<Dictionary<string, object>>();
-            Dictionary<string, object> value;
-            while (_events.TryTake(out value, 10000))
+            foreach (Dictionary<string, object> value in Events(10000))
             {
                 seen.Add(value);
                 if ((string)value["type"] == type) return seen;
@@ -73,14 +73,17 @@ namespace Lannovik.MediaHost.Tests
         // The positions of the progress events that arrive within the given time.
         internal List<long> Positions(int milliseconds)
         {
-            List<long> positions = new List<long>();
+            return Events(milliseconds).Where(value => (string)value["type"] == "progress").Select(value => Convert.ToInt64(value["positionMs"])).ToList();
+        }
+
+        private IEnumerable<Dictionary<string, object>> Events(int milliseconds)
+        {
             Stopwatch clock = Stopwatch.StartNew();
             Dictionary<string, object> value;
             while (_events.TryTake(out value, Math.Max(0, milliseconds - (int)clock.ElapsedMilliseconds)))
             {
-                if ((string)value["type"] == "progress") positions.Add(Convert.ToInt64(value["positionMs"]));
+                yield return value;
             }
-            return positions;
         }
 
         internal void Initialize()
