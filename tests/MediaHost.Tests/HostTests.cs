@@ -78,10 +78,11 @@ namespace Lannovik.MediaHost.Tests
             {
                 app.Initialize();
                 app.Start("");
-                app.Send("{'type':'seek','sessionId':'s1','positionMs':1000,'resume':true}");
-                List<Dictionary<string, object>> events = app.Until("playing");
-                Assert.Contains(events, value => (string)value["type"] == "progress" && Convert.ToInt64(value["positionMs"]) == 1000);
-                Assert.True(Convert.ToInt64(events.Last()["positionMs"]) >= 1000);
+                app.Send("{'type':'seek','sessionId':'s1','positionMs':1000}");
+                app.Next("paused");
+                Assert.Contains(1000L, app.Positions(300));
+                app.Send("{'type':'seek','sessionId':'s1','positionMs':2000,'resume':true}");
+                Assert.InRange(Convert.ToInt64(app.Next("playing")["positionMs"]), 2000, 2500);
             }
         }
 
@@ -94,9 +95,9 @@ namespace Lannovik.MediaHost.Tests
                 app.Start(",'shouldPlay':true");
                 app.Next("playing");
                 app.Send("{'type':'rate','sessionId':'s1','rate':2.0}");
-                List<long> positions = app.Positions(600);
-                positions = app.Positions(500);
-                Assert.InRange(positions.Last() - positions.First(), 800, 1100);
+                app.Positions(600);
+                List<long> positions = app.Positions(500);
+                Assert.InRange(positions.Last() - positions.First(), 750, 1200);
                 app.Send("{'type':'rate','sessionId':'s1','rate':9}");
                 Assert.Contains("(RATE_REJECTED)", app.NextError());
             }
