@@ -87,7 +87,7 @@ namespace Lannovik.MediaHost.Tests
         }
 
         [Fact]
-        public void RateInsideTheRangeSpeedsPlaybackAndOneOutsideIsRefused()
+        public void RateInsideTheRangeSpeedsPlaybackAndOneOutsideIsRefusedWithoutStoppingIt()
         {
             using (DesktopApp app = new DesktopApp())
             {
@@ -100,6 +100,8 @@ namespace Lannovik.MediaHost.Tests
                 Assert.InRange(positions.Last() - positions.First(), 750, 1200);
                 app.Send("{'type':'rate','sessionId':'s1','rate':9}");
                 Assert.Contains("(RATE_REJECTED)", app.NextError());
+                positions = app.Positions(300);
+                Assert.True(positions.Last() > positions.First());
             }
         }
 

@@ -1761,13 +1761,17 @@ namespace Lannovik.MediaHost
 
         private void SendError(object sessionId, string code, int hr)
         {
-            _wantsPlaying = false;
-            if (_player != null)
+            bool rejectedRequest = code == "RATE_REJECTED" || code == "TRACK_REJECTED" || code == "UNKNOWN_COMMAND" || code == "INVALID_JSON" || code == "INVALID_COMMAND";
+            if (!rejectedRequest)
             {
-                _player.SetMute(true);
-                _player.Stop();
+                _wantsPlaying = false;
+                if (_player != null)
+                {
+                    _player.SetMute(true);
+                    _player.Stop();
+                }
+                SetOutputActive(false);
             }
-            SetOutputActive(false);
             Dictionary<string, object> error = CreateEvent("error", sessionId);
             error["code"] = ErrorNumber(code);
             error["message"] = "Windows native media playback failed (" + code + ").";
