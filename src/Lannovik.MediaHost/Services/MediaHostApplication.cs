@@ -341,8 +341,7 @@ namespace Lannovik.MediaHost
                         QueueAction(invalidCommand);
                         continue;
                     }
-                    Dictionary<string, object> captured = command;
-                    QueueAction(delegate { HandleCommand(captured); });
+                    QueueAction(delegate { HandleCommand(command); });
                 }
             }
             catch
@@ -1579,11 +1578,7 @@ namespace Lannovik.MediaHost
                 mediaItemPointer = mediaEvent.MediaItem;
                 AddReference(mediaItemPointer);
             }
-            MediaPlayerEventType type = header.EventType;
-            int hr = header.Result;
-            IntPtr capturedItem = mediaItemPointer;
-            long capturedGeneration = eventGeneration;
-            QueueAction(delegate { HandleMediaEvent(type, hr, capturedItem, capturedGeneration, callbackGeneration); });
+            QueueAction(delegate { HandleMediaEvent(header.EventType, header.Result, mediaItemPointer, eventGeneration, callbackGeneration); });
         }
 
         private static bool HasMediaItemPayload(MediaPlayerEventType type)
