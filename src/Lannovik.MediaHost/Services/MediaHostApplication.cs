@@ -1521,7 +1521,7 @@ namespace Lannovik.MediaHost
                 BeginTransportSeek(_loopStartMs, true, true);
                 position = _loopStartMs;
             }
-            if (_lastProgressTicks == 0 || ElapsedMilliseconds(_lastProgressTicks, now) >= 25)
+            if (_lastProgressTicks == 0 || ElapsedMilliseconds(_lastProgressTicks, now) >= TimerIntervalMs)
             {
                 _lastProgressTicks = now;
                 Dictionary<string, object> progressEvent = CreateEvent("progress", _sessionValue);
